@@ -689,7 +689,7 @@ namespace CalroLix
                         string order_id = dt.Rows[i]["ORDER_ID"].ToString();
 
                         //创建退款记录（退款订单表）
-                        sqlStr = string.Format(@"insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}',SYSDATE from DS_BILLREFUND", transactionId, dtFaild, refundFee, user_id, flagPayment);
+                        sqlStr = string.Format(@"insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TRADENO,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}','{5}',SYSDATE from DS_BILLREFUND", transactionId, dtFaild, refundFee, user_id, flagPayment, tradeno);
                         string id = string.Empty;
                         DBHelper.ExecuteNonQueryRefund(sqlStr, ref id);
 
@@ -737,7 +737,7 @@ namespace CalroLix
                             {
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
-                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID={12} and C.FLAG_PAYMENT='{13}'";
+                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID='{12}' and C.FLAG_PAYMENT='{13}'";
                             sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, "", transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
@@ -777,7 +777,7 @@ namespace CalroLix
                             {
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
-                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID={12} and C.FLAG_PAYMENT='{13}'";
+                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID='{12}' and C.FLAG_PAYMENT='{13}'";
                             sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, order_id, transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
@@ -1616,9 +1616,13 @@ namespace CalroLix
                         string cmms_amt = (Convert.ToDecimal(bank.Rows[0]["cmms_amt"]) / 100).ToString();
                         //提现成功后存储相应数据在DS_BILLCASH表中
 
-                        sqlStrAgain = string.Format(@"update DS_BILLCASH set STATUS='{0}',CMMSAMT='{1}',REASON='{2}',PAYMENTNO='{3}',TIMESUCCESSto_date('{6}','YYYY-MM-DD HH24:MI:SS')");
+                        sqlStrAgain = string.Format(@"update DS_BILLCASH set STATUS='{0}',CMMSAMT='{1}',REASON='{2}',PAYMENTNO='{3}',FLAGPAYBANK='{5}',TIMESUCCESS=to_date('{6}','YYYY-MM-DD HH24:MI:SS') where TRADENO='{4}'", result_code, cmms_amt, return_msg, partner_trade_no, tranNo, "1", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         lstSql.Add(sqlStrAgain);
-                        
+                        if (DBHelper.ExecuteNonQueryNum(lstSql) <= 0)
+                        {
+                            setError("DS", "TRADENO_" + tranNo, "wx_DS_PayBank", "提现成功，sql运行失败", sqlStrAgain);
+                            WriteLog.AddErrorLog("CashApply", "提现成功，sql运行失败，请及时处理：" + sqlStrAgain);
+                        }
                     }
                     else
                     {
@@ -1886,11 +1890,11 @@ namespace CalroLix
             {
                 DateTime nowTime = System.DateTime.Now.AddHours(-1);
                 bool resBool = false;
-                string sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                string sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                 string hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                    sqlStrAgain = string.Format(@"delete from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
@@ -1899,11 +1903,11 @@ namespace CalroLix
                     }
                 }
                 hasNum = "";
-                sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                 hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                    sqlStrAgain = string.Format(@"delete from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
@@ -1912,11 +1916,11 @@ namespace CalroLix
                     }
                 }
                 hasNum = "";
-                sqlStrAgain = string.Format(@"select count(*) from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                sqlStrAgain = string.Format(@"select count(*) from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                 hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime);
+                    sqlStrAgain = string.Format(@"delete from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
