@@ -22,9 +22,9 @@ namespace System.Data.OracleClient
             new MySqlCommand("set sql_mode='ORACLE,EMPTY_STRING_IS_NULL,NO_BACKSLASH_ESCAPES'", Inner).ExecuteNonQuery();
         }
 
-        public OracleTransaction BeginTransaction()
+        public OracleTransaction BeginTransaction(IsolationLevel il)
         {
-            return new OracleTransaction { Inner = Inner.BeginTransaction() };
+            return new OracleTransaction { Inner = Inner.BeginTransaction(il) };
         }
 
         public void Dispose()

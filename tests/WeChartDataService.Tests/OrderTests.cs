@@ -113,7 +113,8 @@ namespace WeChartDataService.Tests
         {
             Seed("insert into DS_SHANGPIN (ID,SHOP_ID,SHANGPINNAME,PRICE,FLAGSHANGJIA,TIME_SALE) values (31,3,'苹果',10,'2'," + Ago(0.1) + ")",
                 "insert into DS_SHANGPIN (ID,SHOP_ID,SHANGPINNAME,PRICE,FLAGSHANGJIA,TIME_SALE) values (32,3,'梨',10,'2'," + Ago(-1) + ")",
-                "insert into DS_SHANGPINDETAILS (SHANGPIN_ID,KEY,DETAILS,TXT) values (31,'产地','山东','t')");
+                "insert into DS_SHANGPINDETAILS (SHANGPIN_ID,KEY,DETAILS,TXT) values (31,'产地','山东','t')",
+                "insert into DS_SHANGPINDETAILS (SHANGPIN_ID,KEY,DETAILS,TXT) values (31,'说明','Farmer''s choice','t')");
 
             manager.DS_ShangPinReserve();
 
@@ -121,6 +122,7 @@ namespace WeChartDataService.Tests
             Assert.Equal("2", Value("select FLAGSHANGJIA from DS_SHANGPIN where ID=32"));
             Assert.Equal("苹果/1", Value("select SHANGPINNAME||'/'||FLAGSHANGJIA from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
             Assert.Contains("\"KEY\":\"产地\"", Value("select DETAILS from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
+            Assert.Contains("Farmer's choice", Value("select DETAILS from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
         }
 
         [Fact]

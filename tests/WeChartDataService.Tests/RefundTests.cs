@@ -85,12 +85,12 @@ namespace WeChartDataService.Tests
         }
 
         [Theory]
-        [InlineData("DS_wxapp", true)]
-        [InlineData("DS_Alipay", true)]
-        [InlineData("DS_wxapp", false)]
-        public void WxOrderRefundConfirmALLRefundsAPaymentThatDidNotMatch(string flagPayment, bool paid)
+        [InlineData("DS_wxapp", true, "1.15", "998.85")]
+        [InlineData("DS_Alipay", true, "150.00", "850.00")]
+        [InlineData("DS_wxapp", false, "150.00", "1000.00")]
+        public void WxOrderRefundConfirmALLRefundsAPaymentThatDidNotMatchOnce(string flagPayment, bool paid, string fee, string platform)
         {
-            Seed("insert into DS_BILLPAYMENT (ID,TRANSACTIONID,TOTALFEE,TRADENO,USER_ID,FLAGPAYMENT,ORDER_ID,FLAGCONFIRM) values (5,'P9',150,'T9',7,'" + flagPayment + "',1,'2')",
+            Seed("insert into DS_BILLPAYMENT (ID,TRANSACTIONID,TOTALFEE,TRADENO,USER_ID,FLAGPAYMENT,ORDER_ID,FLAGCONFIRM) values (5,'P9'," + fee + ",'T9',7,'" + flagPayment + "',1,'2')",
                 "insert into DS_ORDER (ID,TRADENO,FLAGORDER) values (1,'T9','0')",
                 "insert into DS_ORDERLIST (ID,ORDER_ID,FLAGSTATE) values (11,1,'0')",
                 "insert into DS_BILLREFUND (ID) values (1)",
@@ -98,15 +98,17 @@ namespace WeChartDataService.Tests
                 "insert into DS_PLATFORM_ACCOUNT (FLAG_PAYMENT,TOTAL_FEE) values ('" + flagPayment + "',1000)");
             if (paid)
             {
-                Pay(flagPayment, "P9", "5", 150);
+                Pay(flagPayment, "P9", "5", Ledger.Amount(fee));
             }
 
             manager.wx_orderRefundConfirmALL();
+            manager.wx_orderRefundConfirmALL();
 
             Assert.Equal(paid ? "1" : "0", Value("select FLAGCONFIRM from DS_BILLREFUND where TRANSACTIONID='P9' and TRADENO='T9' and (REFUNDID is not null or FLAGCONFIRM='0')"));
-            Assert.Equal(paid ? "6/150.00" : "0/", Value("select FLAGORDER||'/'||REFUNDTRANFEE from DS_ORDER where ID=1"));
+            Assert.Equal(paid ? "6/" + fee : "0/", Value("select FLAGORDER||'/'||REFUNDTRANFEE from DS_ORDER where ID=1"));
             Assert.Equal(paid ? "6" : "0", Value("select FLAGSTATE from DS_ORDERLIST where ID=11"));
-            Assert.Equal(paid ? "850.00" : "1000.00", Value("select TOTAL_FEE from DS_PLATFORM_ACCOUNT"));
+            Assert.Equal(platform, Value("select TOTAL_FEE from DS_PLATFORM_ACCOUNT"));
+            Assert.Equal(paid ? fee + "/无" : "", Value("select FEE||'/'||SHOP_ID from DS_WARTER_PAY where PAYMENT_ID='P9'"));
             Assert.Equal(paid ? "" : "退款失败", Errors());
         }
     }

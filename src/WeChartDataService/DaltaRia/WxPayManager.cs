@@ -2,6 +2,7 @@ using Mydb;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.OracleClient;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.IO;
@@ -702,7 +703,7 @@ namespace CalroLix
                             //微信退款申请
                             WxPayAPI.WxPayConfig config = new WxPayAPI.WxPayConfig(flagPayment);
 
-                            int totalFeeI = (int)(Convert.ToDouble(dtFaild) * 100);
+                            int totalFeeI = (int)(Convert.ToDecimal(dtFaild) * 100);
                             int refundFeeI = (int)(Convert.ToDecimal(refundFee) * 100);
                             DataTable refund = WxPayAPI.Refund.Run(transactionId, "", id, totalFeeI.ToString(), refundFeeI.ToString());//transaction_id 微信订单号
                             if (refund.Rows.Count <= 0)
@@ -737,7 +738,7 @@ namespace CalroLix
                             {
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
-                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID='{12}' and C.FLAG_PAYMENT='{13}'";
+                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C left join BRANCH B on B.BRANCH_ID='{12}' where A.ID={11} and C.FLAG_PAYMENT='{13}'";
                             sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, "", transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
@@ -777,7 +778,7 @@ namespace CalroLix
                             {
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
-                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C where A.ID={11} and B.BRANCH_ID='{12}' and C.FLAG_PAYMENT='{13}'";
+                            sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C left join BRANCH B on B.BRANCH_ID='{12}' where A.ID={11} and C.FLAG_PAYMENT='{13}'";
                             sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, order_id, transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
@@ -794,6 +795,9 @@ namespace CalroLix
 
                         //退款申请成功，修改退款申请表状态
                         sqlStr = string.Format(@"update DS_BILLREFUND set REFUNDID='{3}',FLAGCONFIRM='{4}',TIMECHECK=SYSDATE where TRANSACTIONID='{0}' and TRADENO='{1}' and ID='{2}' ", transactionId, tradeno, id, refundId, "1");
+                        sqlStrList.Add(sqlStr);
+                        //退款申请成功，修改付款表标志位
+                        sqlStr = string.Format(@"update DS_BILLPAYMENT set FLAGCONFIRM='{2}' where TRANSACTIONID='{0}' and ID='{1}'", transactionId, dt.Rows[i]["ID"], "6");
                         sqlStrList.Add(sqlStr);
                         //退款申请成功，修改订单表标志位
                         sqlStr = string.Format(@"update DS_ORDER set FLAGORDER='6',REFUNDTRANFEE='{1}' where TRADENO='{0}'", tradeno, refundFee);
@@ -982,7 +986,7 @@ namespace CalroLix
 
                 List<string> lstSqlAll = new List<string>();
 
-                if ((Convert.ToDecimal(refundFeeS) + Convert.ToDecimal(refundFeeUnderS)) > Convert.ToDecimal(allPrice) && Convert.ToDecimal(refundFeeBase) <= Convert.ToDecimal(shangpinPrice) * Convert.ToInt32(shangpinNum) + Convert.ToDecimal(transportPrice))
+                if ((Convert.ToDecimal(refundFeeS) + Convert.ToDecimal(refundFeeUnderS)) > Convert.ToDecimal(allPrice) || Convert.ToDecimal(refundFeeBase) > Convert.ToDecimal(shangpinPrice) * Convert.ToInt32(shangpinNum) + Convert.ToDecimal(transportPrice))
                 {
                     setError("DS", "ORDERLIST_ID_" + orderListId, "wx_orderRefund", "退款金额不能超过订单金额", "orderListId" + orderListId + "-----userId：" + userId + "-----shopId：" + shopId);
                     WriteLog.AddErrorLog("wx_orderRefund", "退款金额不能超过订单金额----orderListId:" + orderListId + "-----userId:" + userId + "-----shopId:" + shopId + "------flagReund:" + flagReund + "-----refundFee:" + refundFeeBase + "-----allPrice:" + allPrice);
@@ -1563,11 +1567,11 @@ namespace CalroLix
                         sqlStrAgain = string.Format(@"update DS_SHANGPIN set FLAGSHANGJIA='1' where ID='{0}'", spId);
                         lstSql.Add(sqlStrAgain);
 
-                        sqlStrAgain = @"insert into DS_SHANGPIN_EDIT (SHANGPIN_ID,TYPE_HANDLE,USER_ID,IS_CHECK,SHANGPINNAME,GUIGE,FLAGSHANGJIA,PRICE,TYPE_ID,SHOP_ID,IMAGEURL,DETAILS,TIMEWRITE,KUCUN,KUCUNZONG,ZS_STR,WEIGH,TRANPOSTING,VOLUME,TIME_RESERVE_START,TIME_RESERVE_END,TIME_SALE,TIMEUPDATE)select ID,'{1}','{2}',       IS_CHECK,SHANGPINNAME,GUIGE,FLAGSHANGJIA,PRICE,TYPE_ID,SHOP_ID,IMAGEURL,'{3}',      SYSDATE,KUCUN,KUCUNZONG,ZS_STR,WEIGH,TRANPOSTING,VOLUME,TIME_RESERVE_START,TIME_RESERVE_END,TIME_SALE,SYSDATE from DS_SHANGPIN where ID={0}";
-                        sqlStrAgain = string.Format(sqlStrAgain, spId, "后台将预订商品改为上架商品", "0", spDetailInfo);
+                        sqlStrAgain = @"insert into DS_SHANGPIN_EDIT (SHANGPIN_ID,TYPE_HANDLE,USER_ID,IS_CHECK,SHANGPINNAME,GUIGE,FLAGSHANGJIA,PRICE,TYPE_ID,SHOP_ID,IMAGEURL,DETAILS,TIMEWRITE,KUCUN,KUCUNZONG,ZS_STR,WEIGH,TRANPOSTING,VOLUME,TIME_RESERVE_START,TIME_RESERVE_END,TIME_SALE,TIMEUPDATE)select ID,'{1}','{2}',       IS_CHECK,SHANGPINNAME,GUIGE,FLAGSHANGJIA,PRICE,TYPE_ID,SHOP_ID,IMAGEURL,:DETAILS,      SYSDATE,KUCUN,KUCUNZONG,ZS_STR,WEIGH,TRANPOSTING,VOLUME,TIME_RESERVE_START,TIME_RESERVE_END,TIME_SALE,SYSDATE from DS_SHANGPIN where ID={0}";
+                        sqlStrAgain = string.Format(sqlStrAgain, spId, "后台将预订商品改为上架商品", "0");
                         lstSql.Add(sqlStrAgain);
 
-                        resNum = DBHelper.ExecuteNonQueryNum(lstSql);
+                        resNum = DBHelper.ExecuteNonQueryNum(lstSql, new OracleParameter[] { new OracleParameter("DETAILS", spDetailInfo) });
                         if (resNum == 1)
                         {
                             sqlStrAgain = string.Join(";", lstSql);
@@ -1627,16 +1631,19 @@ namespace CalroLix
                     else
                     {
                         WriteLog.AddErrorLog("CashApply", "------申请提现出错---result_code为FAIL；错误代码：" + err_code + "-----错误信息：" + err_code_des + "---------------参数：" + tranNo + "*****" + bankNo + "*****" + bankName + "*****" + bankCode + "*****" + beizhu + "*****" + fee);
+                        return false;
                     }
                 }
                 else
                 {
                     WriteLog.AddErrorLog("CashApply", "------申请提现出错---return_code为FAIL；错误信息：" + return_msg + "---------------参数：" + tranNo + "*****" + bankNo + "*****" + bankName + "*****" + bankCode + "*****" + beizhu + "*****" + fee);
+                    return false;
                 }
             }
             else
             {
                 WriteLog.AddErrorLog("CashApply", "------申请提现出错---结果为空；参数：" + tranNo + "*****" + bankNo + "*****" + bankName + "*****" + bankCode + "*****" + beizhu + "*****" + fee);
+                return false;
             }
             return true;
         }
@@ -1659,9 +1666,10 @@ namespace CalroLix
                     string result_code = refund.Rows[0]["result_code"].ToString();
                     string err_code = refund.Rows[0]["err_code"].ToString();
                     string err_code_des = refund.Rows[0]["err_code_des"].ToString();
+                    return result_code == "SUCCESS";
                 }
             }
-            return true;
+            return false;
         }
         #endregion
 
@@ -2142,8 +2150,8 @@ namespace CalroLix
                 getCutImgMonth(refundImagesDir, refundCutDir, timeRefundImages, "MaxTimeImageRefund");
 
 
-                string evelateImagesDir = settingDS.ImageEvelatePath;
-                evelateImagesDir = productImagePath + "Evaluate/";
+                productImagePath = settingDS.ImageEvelatePath;
+                string evelateImagesDir = productImagePath + "Evaluate/";
                 string evelateCutDir = productImagePath + "EvaluateCut/";
                 DateTime timeEvelateImages = Convert.ToDateTime(settingDS.MaxTimeImageEvelate);
                 getCutImg(evelateImagesDir, evelateCutDir, timeEvelateImages, "MaxTimeImageEvelate");

@@ -46,8 +46,16 @@ namespace Mydb
         /// </summary>
         public static int ExecuteNonQueryNum(List<string> sqls)
         {
+            return ExecuteNonQueryNum(sqls, new OracleParameter[0]);
+        }
+
+        /// <summary>
+        /// 同上，每条语句带上其中用到的参数（:名称）
+        /// </summary>
+        public static int ExecuteNonQueryNum(List<string> sqls, OracleParameter[] parameters)
+        {
             string id = null;
-            return RunTransaction(sqls, null, ref id);
+            return RunTransaction(sqls, parameters, null, ref id);
         }
 
         /// <summary>
@@ -56,7 +64,7 @@ namespace Mydb
         public static void ExecuteNonQueryRefund(string sql, ref string id)
         {
             string table = Regex.Match(sql, @"insert\s+into\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
-            RunTransaction(new List<string> { sql }, table, ref id);
+            RunTransaction(new List<string> { sql }, new OracleParameter[0], table, ref id);
         }
 
         private static T Run<T>(string sql, T empty, Func<OracleCommand, T> work)
@@ -76,20 +84,23 @@ namespace Mydb
             }
         }
 
-        private static int RunTransaction(List<string> sqls, string idTable, ref string id)
+        private static int RunTransaction(List<string> sqls, OracleParameter[] parameters, string idTable, ref string id)
         {
             try
             {
                 using (OracleConnection conn = new OracleConnection(connString))
                 {
                     conn.Open();
-                    OracleTransaction tran = conn.BeginTransaction();
+                    //取新记录ID时用可串行化事务，其他进程同时提交的记录不会被当作本条记录
+                    OracleTransaction tran = conn.BeginTransaction(idTable != null ? IsolationLevel.Serializable : IsolationLevel.Unspecified);
                     try
                     {
                         int num = 0;
                         foreach (string sql in sqls)
                         {
-                            num += new OracleCommand(sql, conn, tran).ExecuteNonQuery();
+                            OracleCommand cmd = new OracleCommand(sql, conn, tran);
+                            cmd.Parameters.AddRange(Array.FindAll(parameters, p => sql.Contains(":" + p.ParameterName)));
+                            num += cmd.ExecuteNonQuery();
                         }
                         if (idTable != null && num > 0)
                         {
