@@ -121,8 +121,9 @@ namespace WeChartDataService.Tests
             Assert.Equal("1", Value("select FLAGSHANGJIA from DS_SHANGPIN where ID=31"));
             Assert.Equal("2", Value("select FLAGSHANGJIA from DS_SHANGPIN where ID=32"));
             Assert.Equal("苹果/1", Value("select SHANGPINNAME||'/'||FLAGSHANGJIA from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
-            Assert.Contains("\"KEY\":\"产地\"", Value("select DETAILS from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
-            Assert.Contains("Farmer's choice", Value("select DETAILS from DS_SHANGPIN_EDIT where SHANGPIN_ID=31"));
+            string details = Value("select DETAILS from DS_SHANGPIN_EDIT where SHANGPIN_ID=31");
+            Assert.Contains("\"KEY\":\"产地\"", details);
+            Assert.Contains("Farmer's choice", details);
         }
 
         [Fact]
