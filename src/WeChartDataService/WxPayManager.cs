@@ -49,11 +49,10 @@ namespace CalroLix
                             {
                                 if (result_code == "SUCCESS")
                                 {
-                                    string time_end = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                     string out_trade_no = dtPayment.Rows[0]["out_trade_no"].ToString();
                                     string total_fee = dtPayment.Rows[0]["total_fee"].ToString();
 
-                                    WxPayAPI.Log.Error("wx_totalFee", total_fee.ToString());
+                                    WxPayAPI.Log.Error("wx_totalFee", total_fee);
                                     if (payType == "PAY")
                                     {
                                         sqlStr = string.Format(@"select sum(ALLPRICE) from DS_ORDER where TRADENO='{0}'", tradeNo);
@@ -158,7 +157,6 @@ namespace CalroLix
                         string code = joQuery["code"].ToString();
                         if (code == "10000")//成功
                         {
-                            string time_end = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                             string out_trade_no = joQuery["out_trade_no"].ToString();
                             string total_fee = joQuery["total_amount"].ToString();
 
@@ -299,9 +297,6 @@ namespace CalroLix
                             continue;
                         }
 
-                        string rId = dtBillpayment.Rows[0]["ID"].ToString();
-                        string refundFreeBF = dtBillpayment.Rows[0]["REFUNDFEE"].ToString();
-
                         if (Convert.ToDecimal(refundFee) > Convert.ToDecimal(totalFee))
                         {
                             setError("DS", "ORDERLIST_ID_" + orderListId, "wx_orderRefundConfirm", "微信订单中退款金额超限", "");
@@ -311,7 +306,6 @@ namespace CalroLix
 
                         string refundId = string.Empty;
                         string refundTransactionId = string.Empty;
-                        string refundThirdTradeno = string.Empty;
 
                         if (flagPayment.Contains("wx"))
                         {
@@ -342,7 +336,6 @@ namespace CalroLix
 
                                 refundId = refund.Rows[0]["refund_id"].ToString();//退款记录，退款编号
                                 refundTransactionId = refund.Rows[0]["transaction_id"].ToString();//退款客户方微信-微信支付订单号
-                                refundThirdTradeno = refund.Rows[0]["transaction_id"].ToString();
                                 if (string.IsNullOrEmpty(refundId) || string.IsNullOrEmpty(refundTransactionId))
                                 {
                                     continue;
@@ -535,7 +528,6 @@ namespace CalroLix
 
                         string refundId = string.Empty;
                         string refundTransactionId = string.Empty;
-                        string refundThirdTradeno = string.Empty;
 
                         if (flagPayment.Contains("wx"))
                         {
@@ -846,11 +838,9 @@ namespace CalroLix
                 DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string flagOrderRefund = string.Empty;
-                string manager = string.Empty;
                 string user_id = string.Empty;
                 string shop_id = string.Empty;
                 string orderListId = string.Empty;
-                List<string> lstSql = new List<string>();
 
                 for (int i = 0; i < dtRefund.Rows.Count; i++)
                 {
@@ -1162,11 +1152,6 @@ namespace CalroLix
 
                 DataTable dt = DBHelper.ExecuteSelectCommand(sqlStrAgain);
 
-                List<string> spIds = new List<string>();
-                string id = string.Empty;
-                string orderId = string.Empty;
-                string shopId = string.Empty;
-                string spId = string.Empty;
                 bool res = false;
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -1191,11 +1176,6 @@ namespace CalroLix
 
                 dt = DBHelper.ExecuteSelectCommand(sqlStrAgain);
 
-                spIds = new List<string>();
-                id = string.Empty;
-                orderId = string.Empty;
-                shopId = string.Empty;
-                spId = string.Empty;
                 res = false;
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -1216,7 +1196,7 @@ namespace CalroLix
                     }
                 }
                 //订单售后更改
-                sqlStrAgain = string.Format(@"select ID,ALLPRICE,REFUNDFEE from DS_ORDER where FLAGAFTER='0' and FLAGORDER in ('3','6')", times);
+                sqlStrAgain = string.Format(@"select ID,ALLPRICE,REFUNDFEE from DS_ORDER where FLAGAFTER='0' and FLAGORDER in ('3','6')");
 
                 DataTable dtOrder = DBHelper.ExecuteSelectCommand(sqlStrAgain);
                 StringBuilder sbOrderIds = new StringBuilder();
@@ -1224,8 +1204,7 @@ namespace CalroLix
                 {
                     sbOrderIds.Append(dtOrder.Rows[j]["ID"].ToString() + ",");
                 }
-                string strTrim = sbOrderIds.ToString();
-                string orderIds = strTrim.TrimEnd(',');
+                string orderIds = sbOrderIds.ToString().TrimEnd(',');
 
                 if (!string.IsNullOrEmpty(orderIds))
                 {
@@ -1233,8 +1212,7 @@ namespace CalroLix
 
                     dt = DBHelper.ExecuteSelectCommand(sqlStrAgain);
                     //存储每个订单商品数量
-                    DataView dtSelct = dt.DefaultView;
-                    DataTable dtSpecie = dtSelct.ToTable(true, "ORDER_ID");
+                    DataTable dtSpecie = dt.DefaultView.ToTable(true, "ORDER_ID");
 
                     int resAll = 0;
                     int resTrue = 0;
@@ -1243,13 +1221,11 @@ namespace CalroLix
                         try
                         {
                             string orderIdAgain = dtSpecie.Rows[i]["ORDER_ID"].ToString();
-                            spIds = new List<string>();
                             resAll = dt.Select(string.Format(@"ORDER_ID='{0}'", orderIdAgain)).Length;
                             resTrue = dt.Select(string.Format(@"ORDER_ID='{0}' and FLAGAFTER='4'", orderIdAgain)).Length;
                             if (resAll == resTrue && resAll!=0)
                             {
                                 sqlStrAgain = string.Format(@"update DS_ORDER set FLAGAFTER='4' where ID='{0}'", orderIdAgain);
-                                spIds.Add(sqlStrAgain);
                                 res = DBHelper.ExecuteNonQuery(sqlStrAgain);
                                 if (!res)
                                 {
@@ -1344,20 +1320,15 @@ namespace CalroLix
         {
             try
             {
-                string dToWeek = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-
-                string sqlStrAgainStep = string.Format(@"select ID,SHOP_ID,USER_ID,ALLPRICE,REFUNDFEE,PLATFORM_MONEY,SHARE_MONEY,SHARE_NUMBER,CASH_PERCENT,SHARE_PERCENT from DS_ORDER a,BRANCH b where FLAGAFTER ='4' and FLAGSHOP='0' and a.SHOP_ID=b.BRANCH_ID", dToWeek);//branch为门店表
+                string sqlStrAgainStep = string.Format(@"select ID,SHOP_ID,USER_ID,ALLPRICE,REFUNDFEE,PLATFORM_MONEY,SHARE_MONEY,SHARE_NUMBER,CASH_PERCENT,SHARE_PERCENT from DS_ORDER a,BRANCH b where FLAGAFTER ='4' and FLAGSHOP='0' and a.SHOP_ID=b.BRANCH_ID");//branch为门店表
 
                 DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string orderIdAgain = string.Empty;
-                string orderId = string.Empty;
                 string shopId = string.Empty;
                 string userId = string.Empty;
                 decimal cashFee = 0;
                 List<string> lstSqlAll = new List<string>();
-                StringBuilder sbOrderIds = new StringBuilder();
-                string flagPayment = string.Empty;
                 string shareId = string.Empty;
                 decimal cashFeePlatform = 0;
 
@@ -1432,8 +1403,7 @@ namespace CalroLix
                 {
                     sbOrderIds.Append(dtRefund.Rows[i]["ID"].ToString() + ",");
                 }
-                string strTrim = sbOrderIds.ToString();
-                string orderIds = strTrim.TrimEnd(',');
+                string orderIds = sbOrderIds.ToString().TrimEnd(',');
 
                 //获取超时订单对应的商品列表
                 if (string.IsNullOrEmpty(orderIds))
@@ -1545,7 +1515,6 @@ namespace CalroLix
             DataTable dtBill = DBHelper.ExecuteSelectCommand(sqlStrAgain);
             string spId = string.Empty;
             string spExist = string.Empty;
-            string spDetail = string.Empty;
             string spDetailInfo = string.Empty;
             DataTable dtBillSave;
             int resNum = 0;
@@ -1574,12 +1543,10 @@ namespace CalroLix
                         resNum = DBHelper.ExecuteNonQueryNum(lstSql, new OracleParameter[] { new OracleParameter("DETAILS", spDetailInfo) });
                         if (resNum == 1)
                         {
-                            sqlStrAgain = string.Join(";", lstSql);
                             WriteLog.AddErrorLog("DS_ShangPinReserve", "有一条记录未成功");
                         }
                         else if (resNum == 0)
                         {
-                            sqlStrAgain = string.Join(";", lstSql);
                             WriteLog.AddErrorLog("DS_ShangPinReserve", "sql运行失败");
                         }
                     }
@@ -1744,8 +1711,7 @@ namespace CalroLix
                                     lstSql.Add(sqlStr);
 
                                     //金币兑换相比于金钱兑换的倍数
-                                    decimal d = Convert.ToDecimal(total_fee) * uiMultiple;
-                                    coinNum = d.ToString();
+                                    coinNum = (total_fee * uiMultiple).ToString();
                                     sqlStr = string.Format(@"update T_USER set USERCOINNUM=USERCOINNUM+{1} where USER_ID='{0}'", userId, coinNum);
                                     lstSql.Add(sqlStr);
 
@@ -1853,8 +1819,7 @@ namespace CalroLix
 
         public void EL_QuestionApprove()
         {
-            string nowTime = System.DateTime.Now.AddDays(-15).ToString("yyyy-MM-dd HH:mm:ss");
-            string sqlStrAgain = string.Format(@"select ID from EL_QUESLIST where ID<>0 and ISAPPROVED='2' ", nowTime);
+            string sqlStrAgain = string.Format(@"select ID from EL_QUESLIST where ID<>0 and ISAPPROVED='2' ");
 
             DataTable dt = DBHelper.ExecuteSelectCommand(sqlStrAgain);
             string questionId;
@@ -2320,7 +2285,6 @@ namespace CalroLix
                     string shopID = dt.Rows[i]["SHOPID"].ToString();
                     string jlh = dt.Rows[i]["JLH"].ToString();
                     string smsPhone = dt.Rows[i]["SMSPHONE"].ToString();
-                    string smsSendTime = dt.Rows[i]["SMSRECEIVE"].ToString();
                     if (!IsMobilePhone(smsPhone))
                     {
                         setError("ALL", "SendSMSNo" + jlh, "SendSMSNo", "手机号码不是有效", smsPhone);
@@ -2334,7 +2298,6 @@ namespace CalroLix
                     if (trueFlag)
                     {
                         //短信使用计数统计
-                        string sendTime = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                         List<string> lstSql = new List<string>();
                         sqlStrAgain = string.Format(@"update T_SMSRECODE set SMSFLAG='1',TIMESEND=SYSDATE where JLH='{0}'", jlh);
                         lstSql.Add(sqlStrAgain);
@@ -2558,8 +2521,7 @@ namespace CalroLix
                 Directory.CreateDirectory(yanstr);
             }
             DirectoryInfo yan = new DirectoryInfo(yanstr);
-            FileInfo[] dir = yan.GetFiles(file);
-            return dir;
+            return yan.GetFiles(file);
         }
 
         private DirectoryInfo[] GetDirList(string yanstr)
@@ -2569,8 +2531,7 @@ namespace CalroLix
                 Directory.CreateDirectory(yanstr);
             }
             DirectoryInfo yan = new DirectoryInfo(yanstr);
-            DirectoryInfo[] dir = yan.GetDirectories();
-            return dir;
+            return yan.GetDirectories();
         }
 
         #endregion
@@ -2591,17 +2552,12 @@ namespace CalroLix
         /// <param name="errorDetail"></param>
         private void setError(string erroType, string errorSign, string errorMethod, string errorMsg, string errorDetail)
         {
-            string dayTimeCheck;
-            string sqlStrAgain;
-            DateTime nowTimeDay = System.DateTime.Now;
-            DateTime dayTimeNow = nowTimeDay.AddDays(-1);
-            dayTimeCheck = dayTimeNow.ToString("yyyy-MM-dd HH:mm:ss");
-            sqlStrAgain = string.Format(@"select count(1) from ALL_ERRORLOG where ERRORMETHOD='{0}' and ERRORSIGN='{1}' and ERRORFLAG='0' and TIMECREATE>=to_date('{2}','YYYY-MM-dd HH24:MI:SS')", errorMethod, errorSign, dayTimeCheck);
+            string dayTimeCheck = System.DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
+            string sqlStrAgain = string.Format(@"select count(1) from ALL_ERRORLOG where ERRORMETHOD='{0}' and ERRORSIGN='{1}' and ERRORFLAG='0' and TIMECREATE>=to_date('{2}','YYYY-MM-dd HH24:MI:SS')", errorMethod, errorSign, dayTimeCheck);
             string errorNum = Mydb.DBHelper.ExecuteScalar(sqlStrAgain);
             if (string.IsNullOrEmpty(errorNum) || errorNum == "0")//一天判断一次同类的错误
             {
-                DateTime nowTime = System.DateTime.Now;
-                dayTimeCheck = nowTime.ToString("yyyy-MM-dd HH:mm:ss");
+                dayTimeCheck = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 sqlStrAgain = @"insert into ALL_ERRORLOG (ERRORTYPE,ERRORMETHOD,ERRORMSG,ERRORDETAIL,ERRORSIGN,ERRORFLAG,TIMECREATE) values (:ERRORTYPE,:ERRORMETHOD,:ERRORMSG,:ERRORDETAIL,:ERRORSIGN,:ERRORFLAG,to_date(:TIMECREATE,'YYYY-MM-dd HH24:MI:SS'))";
                 System.Data.OracleClient.OracleParameter[] sqlParams = new System.Data.OracleClient.OracleParameter[] 
                             {
