@@ -674,15 +674,15 @@ namespace CalroLix
                     {
                         string transactionId = dt.Rows[i]["TRANSACTIONID"].ToString();
                         string tradeno = dt.Rows[i]["TRADENO"].ToString();
-                        string dtFaild = dt.Rows[i]["TOTALFEE"].ToString();
-                        string refundFee = dtFaild;
+                        string totalFee = dt.Rows[i]["TOTALFEE"].ToString();
+                        string refundFee = totalFee;
 
                         string flagPayment = dt.Rows[i]["FLAGPAYMENT"].ToString();
                         string user_id = dt.Rows[i]["USER_ID"].ToString();
                         string order_id = dt.Rows[i]["ORDER_ID"].ToString();
 
                         //创建退款记录（退款订单表）
-                        sqlStr = string.Format(@"insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TRADENO,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}','{5}',SYSDATE from DS_BILLREFUND", transactionId, dtFaild, refundFee, user_id, flagPayment, tradeno);
+                        sqlStr = string.Format(@"insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TRADENO,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}','{5}',SYSDATE from DS_BILLREFUND", transactionId, totalFee, refundFee, user_id, flagPayment, tradeno);
                         string id = string.Empty;
                         DBHelper.ExecuteNonQueryRefund(sqlStr, ref id);
 
@@ -695,7 +695,7 @@ namespace CalroLix
                             //微信退款申请
                             WxPayAPI.WxPayConfig config = new WxPayAPI.WxPayConfig(flagPayment);
 
-                            int totalFeeI = (int)(Convert.ToDecimal(dtFaild) * 100);
+                            int totalFeeI = (int)(Convert.ToDecimal(totalFee) * 100);
                             int refundFeeI = (int)(Convert.ToDecimal(refundFee) * 100);
                             DataTable refund = WxPayAPI.Refund.Run(transactionId, "", id, totalFeeI.ToString(), refundFeeI.ToString());//transaction_id 微信订单号
                             if (refund.Rows.Count <= 0)
@@ -731,11 +731,11 @@ namespace CalroLix
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
                             sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C left join BRANCH B on B.BRANCH_ID='{12}' where A.ID={11} and C.FLAG_PAYMENT='{13}'";
-                            sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, "", transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
+                            sqlStr = string.Format(sqlStr, totalFee, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, totalFee, "", transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
 
-                            sqlStr = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, dtFaild);
+                            sqlStr = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, totalFee);
                             sqlStrList.Add(sqlStr);
                         }
                         else if (flagPayment.Contains("Alipay"))
@@ -771,11 +771,11 @@ namespace CalroLix
                                 jl = (Convert.ToInt64(usrId.Split('_')[1]) + 1).ToString();
                             }
                             sqlStr = @"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},B.EARNING,B.EARNING+{0},C.TOTAL_FEE,C.TOTAL_FEE+{0},'{1}','{2}','{3}','{12}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C left join BRANCH B on B.BRANCH_ID='{12}' where A.ID={11} and C.FLAG_PAYMENT='{13}'";
-                            sqlStr = string.Format(sqlStr, dtFaild, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, dtFaild, order_id, transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
+                            sqlStr = string.Format(sqlStr, totalFee, user_id + "_" + jl, "付款与订单金额不一致退款记录", user_id, totalFee, order_id, transactionId, id, flagPayment, "2", "用户退款", user_id, "无", flagPayment);
                             sqlStrList.Add(sqlStr);
 
 
-                            sqlStr = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, dtFaild);
+                            sqlStr = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, totalFee);
                             sqlStrList.Add(sqlStr);
                         }
                         else
@@ -833,8 +833,8 @@ namespace CalroLix
         { 
             try
             {
-                string dToWeek = DateTime.Now.AddDays(-ORDER_REFUND_DAY).ToString("yyyy-MM-dd HH:mm:ss");
-                string sqlStrAgainStep = string.Format(@"select USER_ID,SHOP_ID,a.ORDERLIST_ID,FLAGORDERREFUND,REFUNFLAG,REFUNDFEE,FLAGSHOW from DS_ORDERREFUND a,(select ORDERLIST_ID,max(id) as id  from DS_ORDERREFUND group by ORDERLIST_ID) b  where a.ID<>0 and a.id=b.id and a.TIMEWRITE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') and FLAGORDERREFUND not in ('3','4','6','8','12','13','14','15')", dToWeek);
+                string timeLimit = DateTime.Now.AddDays(-ORDER_REFUND_DAY).ToString("yyyy-MM-dd HH:mm:ss");
+                string sqlStrAgainStep = string.Format(@"select USER_ID,SHOP_ID,a.ORDERLIST_ID,FLAGORDERREFUND,REFUNFLAG,REFUNDFEE,FLAGSHOW from DS_ORDERREFUND a,(select ORDERLIST_ID,max(id) as id  from DS_ORDERREFUND group by ORDERLIST_ID) b  where a.ID<>0 and a.id=b.id and a.TIMEWRITE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') and FLAGORDERREFUND not in ('3','4','6','8','12','13','14','15')", timeLimit);
                 DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string flagOrderRefund = string.Empty;
@@ -1254,11 +1254,11 @@ namespace CalroLix
         {
             try
             {
-                string dToWeek = DateTime.Now.AddHours(-ORDER_CANCEL_HOUR).ToString("yyyy-MM-dd HH:mm:ss");
+                string timeLimit = DateTime.Now.AddHours(-ORDER_CANCEL_HOUR).ToString("yyyy-MM-dd HH:mm:ss");
 
-                string sqlStrAgainStep = string.Format(@"select ID,USER_ID  from DS_ORDER where FLAGORDER='0' and TIMEORDER<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", dToWeek);
+                string sqlStrAgainStep = string.Format(@"select ID,USER_ID  from DS_ORDER where FLAGORDER='0' and TIMEORDER<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", timeLimit);
 
-                DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
+                DataTable dtOrder = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string orderId = string.Empty;
                 string userId = string.Empty;
@@ -1267,13 +1267,13 @@ namespace CalroLix
                 DataTable dtOrderlist;
                 int resNum;
                 string num;
-                for (int i = 0; i < dtRefund.Rows.Count; i++)
+                for (int i = 0; i < dtOrder.Rows.Count; i++)
                 {
                     try
                     {
                         lstSqlAll = new List<string>();
-                        userId = dtRefund.Rows[i]["USER_ID"].ToString();
-                        orderId = dtRefund.Rows[i]["ID"].ToString();
+                        userId = dtOrder.Rows[i]["USER_ID"].ToString();
+                        orderId = dtOrder.Rows[i]["ID"].ToString();
 
                         sqlStrAgainStep = string.Format(@"select SHANGPIN_ID,SHANGPIN_NUM from DS_ORDERLIST where ORDER_ID='{0}' ", orderId);
 
@@ -1322,7 +1322,7 @@ namespace CalroLix
             {
                 string sqlStrAgainStep = string.Format(@"select ID,SHOP_ID,USER_ID,ALLPRICE,REFUNDFEE,PLATFORM_MONEY,SHARE_MONEY,SHARE_NUMBER,CASH_PERCENT,SHARE_PERCENT from DS_ORDER a,BRANCH b where FLAGAFTER ='4' and FLAGSHOP='0' and a.SHOP_ID=b.BRANCH_ID");//branch为门店表
 
-                DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
+                DataTable dtOrder = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string orderIdAgain = string.Empty;
                 string shopId = string.Empty;
@@ -1332,20 +1332,20 @@ namespace CalroLix
                 string shareId = string.Empty;
                 decimal cashFeePlatform = 0;
 
-                for (int i = 0; i < dtRefund.Rows.Count; i++)
+                for (int i = 0; i < dtOrder.Rows.Count; i++)
                 {
                     try
                     {
-                        shareId = dtRefund.Rows[i]["SHARE_NUMBER"].ToString();
-                        shopId = dtRefund.Rows[i]["SHOP_ID"].ToString();
-                        orderIdAgain = dtRefund.Rows[i]["ID"].ToString();
-                        userId = dtRefund.Rows[i]["USER_ID"].ToString();
-                        cashFee = Convert.ToDecimal(dtRefund.Rows[i]["ALLPRICE"]) - Convert.ToDecimal(dtRefund.Rows[i]["REFUNDFEE"]);
+                        shareId = dtOrder.Rows[i]["SHARE_NUMBER"].ToString();
+                        shopId = dtOrder.Rows[i]["SHOP_ID"].ToString();
+                        orderIdAgain = dtOrder.Rows[i]["ID"].ToString();
+                        userId = dtOrder.Rows[i]["USER_ID"].ToString();
+                        cashFee = Convert.ToDecimal(dtOrder.Rows[i]["ALLPRICE"]) - Convert.ToDecimal(dtOrder.Rows[i]["REFUNDFEE"]);
                         lstSqlAll = new List<string>();
 
                         //存储商铺对应的资金流向（可提现金额）
-                        cashFeePlatform = cashFee * Convert.ToDecimal(dtRefund.Rows[i]["CASH_PERCENT"]) / 100;
-                        decimal cashFeeShare = cashFee * Convert.ToDecimal(dtRefund.Rows[i]["SHARE_PERCENT"]) / 100;
+                        cashFeePlatform = cashFee * Convert.ToDecimal(dtOrder.Rows[i]["CASH_PERCENT"]) / 100;
+                        decimal cashFeeShare = cashFee * Convert.ToDecimal(dtOrder.Rows[i]["SHARE_PERCENT"]) / 100;
                         sqlStrAgainStep = string.Format(@"update DS_ORDER set FLAGSHOP='1',TIMEAFTER=SYSDATE,PLATFORM_MONEY='{1}',SHARE_MONEY='{2}' where ID='{0}'", orderIdAgain, cashFeePlatform, cashFeeShare);
                         lstSqlAll.Add(sqlStrAgainStep);
 
@@ -1386,11 +1386,11 @@ namespace CalroLix
         {
             try
             {
-                string dToWeek = System.DateTime.Now.AddDays(-ORDER_USER_CONFIRM_DAY).ToString("yyyy-MM-dd HH:mm:ss");
+                string timeLimit = System.DateTime.Now.AddDays(-ORDER_USER_CONFIRM_DAY).ToString("yyyy-MM-dd HH:mm:ss");
 
-                string sqlStrAgainStep = string.Format(@"select ID,USER_ID,SHOP_ID  from DS_ORDER where FLAGORDER='2' and TIMEFAHUO<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", dToWeek);
+                string sqlStrAgainStep = string.Format(@"select ID,USER_ID,SHOP_ID  from DS_ORDER where FLAGORDER='2' and TIMEFAHUO<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", timeLimit);
 
-                DataTable dtRefund = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
+                DataTable dtOrder = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
 
                 string orderId = string.Empty;
                 string userId = string.Empty;
@@ -1399,9 +1399,9 @@ namespace CalroLix
                 string spId = string.Empty;
                 StringBuilder sbOrderIds = new StringBuilder();
                 string shopId = string.Empty;
-                for (int i = 0; i < dtRefund.Rows.Count; i++)
+                for (int i = 0; i < dtOrder.Rows.Count; i++)
                 {
-                    sbOrderIds.Append(dtRefund.Rows[i]["ID"].ToString() + ",");
+                    sbOrderIds.Append(dtOrder.Rows[i]["ID"].ToString() + ",");
                 }
                 string orderIds = sbOrderIds.ToString().TrimEnd(',');
 
@@ -1415,15 +1415,15 @@ namespace CalroLix
                 DataTable dtOrderlist = DBHelper.ExecuteSelectCommand(sqlStrAgainStep);
                 bool notReceived = true;
                 StringBuilder sbSqlInfo = new StringBuilder();
-                for (int i = 0; i < dtRefund.Rows.Count; i++)
+                for (int i = 0; i < dtOrder.Rows.Count; i++)
                 {
                     try
                     {
                         lstSqlAll.Clear();
                         sbSqlInfo.Clear();
-                        userId = dtRefund.Rows[i]["USER_ID"].ToString();
-                        orderId = dtRefund.Rows[i]["ID"].ToString();
-                        shopId = dtRefund.Rows[i]["SHOP_ID"].ToString();
+                        userId = dtOrder.Rows[i]["USER_ID"].ToString();
+                        orderId = dtOrder.Rows[i]["ID"].ToString();
+                        shopId = dtOrder.Rows[i]["SHOP_ID"].ToString();
 
                         DataRow[] dataArray = dtOrderlist.Select(string.Format(@"ORDER_ID='{0}'", orderId));
                         if (dataArray.Length <= 0)
@@ -1772,8 +1772,8 @@ namespace CalroLix
 
         public void EL_QuestionDoc()
         {
-            string nowTime = System.DateTime.Now.AddDays(-15).ToString("yyyy-MM-dd HH:mm:ss");
-            string sqlStrAgain = string.Format(@"select QUESTIONID,DOCTORID,ACCPTEDFLAG,GIVENCOINNUM from EL_QUESDOC where ID<>0 and ACCPTEDFLAG='0' and UPIMGTIME<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", nowTime);
+            string timeLimit = System.DateTime.Now.AddDays(-15).ToString("yyyy-MM-dd HH:mm:ss");
+            string sqlStrAgain = string.Format(@"select QUESTIONID,DOCTORID,ACCPTEDFLAG,GIVENCOINNUM from EL_QUESDOC where ID<>0 and ACCPTEDFLAG='0' and UPIMGTIME<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')", timeLimit);
 
             DataTable dt = DBHelper.ExecuteSelectCommand(sqlStrAgain);
             List<string> lstSql = new List<string>();
@@ -1861,43 +1861,43 @@ namespace CalroLix
         {
             try
             {
-                DateTime nowTime = System.DateTime.Now.AddHours(-1);
+                DateTime timeLimit = System.DateTime.Now.AddHours(-1);
                 bool resBool = false;
-                string sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                string sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                 string hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqlStrAgain = string.Format(@"delete from DS_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
-                        setError("ALL", "sendCode_" + nowTime.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
+                        setError("ALL", "sendCode_" + timeLimit.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
                         WriteLog.AddErrorLog("WxPayManager-sendCode", "DS_SENDCODE:删除失败，sql：" + sqlStrAgain);
                     }
                 }
                 hasNum = "";
-                sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                sqlStrAgain = string.Format(@"select count(*) from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                 hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqlStrAgain = string.Format(@"delete from DS_SENDCODEPC where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
-                        setError("ALL", "sendCode_" + nowTime.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
+                        setError("ALL", "sendCode_" + timeLimit.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
                         WriteLog.AddErrorLog("WxPayManager-sendCode", "DS_SENDCODEPC:删除失败，sql：" + sqlStrAgain);
                     }
                 }
                 hasNum = "";
-                sqlStrAgain = string.Format(@"select count(*) from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                sqlStrAgain = string.Format(@"select count(*) from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                 hasNum = DBHelper.ExecuteScalar(sqlStrAgain);
                 if (!string.IsNullOrEmpty(hasNum) && hasNum != "0")
                 {
-                    sqlStrAgain = string.Format(@"delete from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", nowTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqlStrAgain = string.Format(@"delete from T_SENDCODE where ID<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", timeLimit.ToString("yyyy-MM-dd HH:mm:ss"));
                     resBool = DBHelper.ExecuteNonQuery(sqlStrAgain);
                     if (!resBool)
                     {
-                        setError("ALL", "sendCode_" + nowTime.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
+                        setError("ALL", "sendCode_" + timeLimit.ToString("yyyyMMddHH"), "sendCode", "后台验证码清除程序，sql运行失败", sqlStrAgain);
                         WriteLog.AddErrorLog("WxPayManager-sendCode", "DS_SENDCODEPC:删除失败，sql：" + sqlStrAgain);
                     }
                 }
@@ -2514,24 +2514,24 @@ namespace CalroLix
             return regex.IsMatch(input);
         }
 
-        private FileInfo[] GetFileList(string yanstr, string file)
+        private FileInfo[] GetFileList(string dirPath, string file)
         {
-            if (!Directory.Exists(yanstr))
+            if (!Directory.Exists(dirPath))
             {
-                Directory.CreateDirectory(yanstr);
+                Directory.CreateDirectory(dirPath);
             }
-            DirectoryInfo yan = new DirectoryInfo(yanstr);
-            return yan.GetFiles(file);
+            DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
+            return dirInfo.GetFiles(file);
         }
 
-        private DirectoryInfo[] GetDirList(string yanstr)
+        private DirectoryInfo[] GetDirList(string dirPath)
         {
-            if (!Directory.Exists(yanstr))
+            if (!Directory.Exists(dirPath))
             {
-                Directory.CreateDirectory(yanstr);
+                Directory.CreateDirectory(dirPath);
             }
-            DirectoryInfo yan = new DirectoryInfo(yanstr);
-            return yan.GetDirectories();
+            DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
+            return dirInfo.GetDirectories();
         }
 
         #endregion
