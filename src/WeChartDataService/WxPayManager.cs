@@ -1616,9 +1616,6 @@ namespace CalroLix
         }
         public bool wx_DS_PayWeChat(string tranNo, string openId, string wxName, string beizhu, string fee, string payFlag)
         {
-            List<string> lstSql = new List<string>();
-            string sqlStrAgain = string.Empty;
-
             //微信提现申请
             WxPayAPI.WxPayConfig config = new WxPayAPI.WxPayConfig(payFlag);
 
